@@ -36,6 +36,15 @@ namespace PedalBike
   }
 
   /// <summary>
+  /// Where the pull point goes this step, and the yaw rate it carries.
+  /// </summary>
+  internal struct CartPlan
+  {
+    internal Vector3 Position;
+    internal float YawRate;
+  }
+
+  /// <summary>
   /// Reuses the cart's two wheel rigidbodies and axle joints as invisible physics wheels. The body
   /// is pulled by a joint toward a kinematic point that moves each step.
   /// </summary>

@@ -134,7 +134,7 @@ namespace PedalBike
                     fit.Holder.AddComponent<BikeCargo>();
                 }
             }
-            Box(model.transform, "Narrow frame collider", new Vector3(0f, 0.84f, 0f), new Vector3(0.22f, 0.45f, 1.44f));
+            GameObject frameBox = Box(model.transform, "Narrow frame collider", new Vector3(0f, 0.84f, 0f), new Vector3(0.22f, 0.45f, 1.44f));
             GameObject saddleBox = Box(model.transform, "Ride saddle", new Vector3(0f, 1.15f, -0.28f), new Vector3(0.38f, 0.12f, 0.4f));
             Transform targetAnchor = Child(model.transform, "RiderAnchor", new Vector3(0f, 0.8f, -0.28f)).transform;
             BikeSeat seat = saddleBox.AddComponent<BikeSeat>();
@@ -145,7 +145,8 @@ namespace PedalBike
             WheelCollider rear = Wheel(root.transform, "Rear tyre contact", new Vector3(0f, 0.48f, -0.9f));
             Transform leftGrip = Child(steering, "LeftGrip", V(ModelSpec.LeftGrip)).transform;
             Transform rightGrip = Child(steering, "RightGrip", V(ModelSpec.RightGrip)).transform;
-            controller.Configure(front, rear, frontWheel, rearWheel, steering, crank, leftPedal, rightPedal, seat, model.transform);
+            controller.Configure(front, rear, frontWheel, rearWheel, steering, crank, leftPedal, rightPedal, seat, model.transform,
+                frameBox.GetComponent<BoxCollider>());
             root.AddComponent<BikePose>().Configure(controller, leftPedal, rightPedal, leftGrip, rightGrip);
             return model;
         }

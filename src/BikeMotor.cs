@@ -70,4 +70,14 @@ namespace PedalBike
       return surface.Found && position.y - surface.Height <= MaxStep && position.y - surface.Height >= -0.6f;
     }
   }
+
+  /// <summary>
+  /// Ground under the bike from Sample: whether any was found, its height and its normal.
+  /// </summary>
+  internal struct BikeSurface
+  {
+    internal bool Found;
+    internal float Height;
+    internal Vector3 Normal;
+  }
 }

@@ -28,6 +28,19 @@ namespace PedalBike {
         private ConfigEntry<float> Setting(string key,float value,float min,float max,string description) =>
             Config.Bind("Pedaling",key,value,new ConfigDescription(description,new AcceptableValueRange<float>(min,max),
                 new ConfigurationManagerAttributes { IsAdminOnly=true }));
+        private void Awake() {
+            Instance=this;
+            CruiseSpeed=Setting("CruiseSpeed",20f,5f,BikeRules.CruiseLimitKmh,"Pedaling speed in km/h.");
+            SprintSpeed=Setting("SprintSpeed",30f,5f,BikeRules.SpeedLimitKmh,"Sprint pedaling speed in km/h.");
+            PedalCost=Setting("PedalCost",4f,0f,20f,"Stamina spent per second of pedaling.");
+            SprintCost=Setting("SprintCost",10f,0f,40f,"Stamina spent per second of sprint pedaling.");
+            this.harmony=new Harmony(Id); this.harmony.PatchAll(typeof(BikePlugin).Assembly);
+            LocalizationManager.Instance.GetLocalization().AddTranslation("English",new Dictionary<string,string>{
+                {"pb_name","Pedal Bike"},{"pb_desc","A one-rider bicycle on the cart's wheels, pedaled with stamina, with an 8-slot cargo chest."},
+                {"pb_cargo","Bike Cargo"},{"pb_rider","Pedal Bike"},{"pb_sit","Ride"},{"pb_busy","The bike is in use."}});
+            gameObject.AddComponent<BikeHUD>();
+            PrefabManager.OnVanillaPrefabsAvailable+=this.Register;
+        }
         internal static GameObject Native(string name) {
             GameObject prefab=PrefabManager.Instance.GetPrefab(name);
             if(!prefab) throw new InvalidOperationException("Native prefab missing: "+name);
