@@ -18,7 +18,7 @@ void Print(string line)
         : "  bike: at " + bike.transform.position + ", speed " + zdo.GetFloat("pb_speed").ToString("F2", CultureInfo.InvariantCulture)
         + " m/s, steering " + zdo.GetFloat("pb_steer").ToString("F1", CultureInfo.InvariantCulture) + " deg, rider " + zdo.GetLong("pb_rider_v1"));
     System.Console.WriteLine("  player " + player.GetPlayerID() + ": at " + player.transform.position + ", stamina "
-        + player.GetStamina().ToString("F1", CultureInfo.InvariantCulture) + (player.IsAttached() ? ", seated" : ""));
+        + player.GetStamina().ToString("F1", CultureInfo.InvariantCulture) + (player.IsAttached() ? ", seated" : "") + (InventoryGui.IsVisible() ? ", inventory open" : ""));
     System.Console.WriteLine("  camera: " + (camera.HasValue ? camera.Value.ToString("F2", CultureInfo.InvariantCulture) + " m from the bike" : "-"));
     System.Console.WriteLine("  hud: " + (Host.Labels.Count > 0 ? string.Join(" | ", Host.Labels) : "-"));
 }
@@ -50,6 +50,7 @@ while ((command = System.Console.ReadLine()) != null)
     {
         Host.Hold(words[0]);
         Host.Run(seconds);
+        Host.Hold("-");
         Print(command);
         continue;
     }

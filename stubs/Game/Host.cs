@@ -67,7 +67,7 @@ public static class Host
         GameObject cart = Node("Cart", holder.transform, Vector3.zero, "vehicle");
         Rigidbody body = cart.AddComponent<Rigidbody>();
         body.mass = 30f;
-        body.linearDamping = 0.05f;
+        body.linearDamping = 1f;
         cart.AddComponent<ZNetView>();
         cart.AddComponent<ZSyncTransform>();
         cart.AddComponent<Piece>().m_name = "$piece_cart";
