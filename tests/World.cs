@@ -52,10 +52,16 @@ namespace PedalBike.Tests
 
         internal void Mount()
         {
+            Host.Frame();
             Look(Seat);
             Hold("E", 0.2f);
             Host.Run(0.1f);
             Assert.True(Player.IsAttached());
+        }
+
+        internal static void Near(float expected, float actual, float tolerance = 0.05f)
+        {
+            Assert.InRange(actual, expected - tolerance, expected + tolerance);
         }
 
         internal static T Field<T>(object target, string name)

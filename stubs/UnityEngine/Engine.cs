@@ -160,8 +160,6 @@ namespace UnityEngine
             Objects.Clear();
             Awake.Clear();
             Pending.Clear();
-            Time.time = 0f;
-            Time.frameCount = 0;
             Input.Reset();
             Physics.Reset();
             GUI.Begin();
