@@ -1,6 +1,7 @@
 // Plain stand-in of the Unity engine's player loop, Time, object creation and destruction, and
 // Instantiate; written from the mod's calls, not Unity's code. One frame is one fixed step:
-// FixedUpdate, the plain physics step, Update, LateUpdate, OnGUI, then pending destroys.
+// FixedUpdate, the plain physics step, Update, animation, LateUpdate, OnGUI, then pending
+// destroys.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -79,6 +80,7 @@ namespace UnityEngine
             Broadcast("FixedUpdate");
             Physics.Step(Time.fixedDeltaTime);
             Broadcast("Update");
+            foreach (Animator animator in Live<Animator>()) if (animator.enabled) animator.Animate();
             Broadcast("LateUpdate");
             GUI.Begin();
             Broadcast("OnGUI");

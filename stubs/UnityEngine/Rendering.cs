@@ -111,9 +111,26 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
     }
 
+    // Plays one pose: every frame after Update it puts the bones under it back where they were
+    // when it first ran, as an animation would, before LateUpdate.
     public sealed class Animator : Behaviour
     {
         private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
+        private List<(Transform bone, Vector3 position, Quaternion rotation)> pose;
+
+        internal void Animate()
+        {
+            if (pose == null)
+            {
+                pose = new List<(Transform, Vector3, Quaternion)>();
+                foreach (Transform bone in GetComponentsInChildren<Transform>(true)) if (bone != transform) pose.Add((bone, bone.localPosition, bone.localRotation));
+            }
+            foreach ((Transform bone, Vector3 position, Quaternion rotation) in pose)
+            {
+                bone.localPosition = position;
+                bone.localRotation = rotation;
+            }
+        }
 
         public bool GetBool(string name)
         {
