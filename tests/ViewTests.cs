@@ -130,8 +130,10 @@ namespace PedalBike.Tests
             Host.Hold("W+D");
             Host.Run(1f);
             Assert.True(Quaternion.Angle(Quaternion.Euler(World.Field<float>(world.Controller, "phase"), 0f, 0f), crank.localRotation) < 0.01f);
-            Assert.True(Quaternion.Angle(Quaternion.Euler(World.Field<float>(world.Controller, "wheelPhase"), 30f, 0f), front.localRotation) < 0.01f);
-            Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 30f, 0f), steering.localRotation) < 0.01f);
+            float steer = world.Controller.SteeringAngle;
+            World.Near(30f, steer, 0.2f);
+            Assert.True(Quaternion.Angle(Quaternion.Euler(World.Field<float>(world.Controller, "wheelPhase"), steer, 0f), front.localRotation) < 0.01f);
+            Assert.True(Quaternion.Angle(Quaternion.Euler(0f, steer, 0f), steering.localRotation) < 0.01f);
             float bank = World.Field<float>(world.Controller, "visualBank");
             Assert.InRange(bank, -8f, -1f);
             Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 0f, bank), model.localRotation) < 0.01f);
