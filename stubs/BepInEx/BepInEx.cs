@@ -121,14 +121,12 @@ namespace BepInEx.Configuration
             Section = section;
             Key = key;
             Description = description;
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
         public string Section { get; }
         public string Key { get; }
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
 
         public T Value
         {

@@ -23,9 +23,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
 
@@ -126,12 +124,6 @@ namespace UnityEngine
                 return vector.normalized * maxLength;
             }
             return vector;
-        }
-
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
         public override string ToString()
@@ -311,54 +303,6 @@ namespace UnityEngine
             return new Quaternion((float)(qx / n), (float)(qy / n), (float)(qz / n), (float)(qw / n));
         }
 
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                double n = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
-                if (n == 0.0)
-                {
-                    return Vector3.zero;
-                }
-                double qx = x / n, qy = y / n, qz = z / n, qw = w / n;
-                double r00 = 1.0 - 2.0 * (qy * qy + qz * qz);
-                double r02 = 2.0 * (qx * qz + qy * qw);
-                double r10 = 2.0 * (qx * qy + qz * qw);
-                double r11 = 1.0 - 2.0 * (qx * qx + qz * qz);
-                double r12 = 2.0 * (qy * qz - qx * qw);
-                double r20 = 2.0 * (qx * qz - qy * qw);
-                double r22 = 1.0 - 2.0 * (qx * qx + qy * qy);
-
-                // R = Ry(b) * Rx(a) * Rz(c): r12 = -sin a, (r10, r11) = cos a (sin c, cos c), (r02, r22) = cos a (sin b, cos b)
-                double cosA = Math.Sqrt(r10 * r10 + r11 * r11);
-                double a = Math.Atan2(-r12, cosA);
-                double b, c;
-                if (cosA > 1e-6)
-                {
-                    b = Math.Atan2(r02, r22);
-                    c = Math.Atan2(r10, r11);
-                }
-                else
-                {
-                    b = Math.Atan2(-r20, r00);
-                    c = 0.0;
-                }
-                return new Vector3(WrapDegrees(a), WrapDegrees(b), WrapDegrees(c));
-            }
-        }
-
-        private static float WrapDegrees(double radians)
-        {
-            double d = radians * 180.0 / Math.PI;
-            d -= Math.Floor(d / 360.0) * 360.0;
-            float f = (float)d;
-            if (f >= 360f || f < 0f)
-            {
-                f = 0f;
-            }
-            return f;
-        }
-
         private static float Dot(Quaternion a, Quaternion b)
         {
             return (float)((double)a.x * b.x + (double)a.y * b.y + (double)a.z * b.z + (double)a.w * b.w);
@@ -500,16 +444,6 @@ namespace UnityEngine
                 (float)((double)m20 * p.x + (double)m21 * p.y + (double)m22 * p.z + m23));
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            double vx = (double)m00 * p.x + (double)m01 * p.y + (double)m02 * p.z + m03;
-            double vy = (double)m10 * p.x + (double)m11 * p.y + (double)m12 * p.z + m13;
-            double vz = (double)m20 * p.x + (double)m21 * p.y + (double)m22 * p.z + m23;
-            double vw = (double)m30 * p.x + (double)m31 * p.y + (double)m32 * p.z + m33;
-            double inv = 1.0 / vw;
-            return new Vector3((float)(vx * inv), (float)(vy * inv), (float)(vz * inv));
-        }
-
         public Vector3 MultiplyVector(Vector3 v)
         {
             return new Vector3(
@@ -613,12 +547,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
         public const float Deg2Rad = (float)(Math.PI / 180.0);
         public const float Rad2Deg = (float)(180.0 / Math.PI);
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
-        public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -652,21 +582,11 @@ namespace UnityEngine
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Exp(float power) => (float)Math.Exp(power);
         public static float Floor(float f) => (float)Math.Floor(f);
 
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
-        }
     }
 
     public struct Bounds
@@ -698,14 +618,10 @@ namespace UnityEngine
             set { m_Extents = value; }
         }
 
-        public Vector3 min => m_Center - m_Extents;
-
-        public Vector3 max => m_Center + m_Extents;
-
         public void Encapsulate(Vector3 point)
         {
-            Vector3 lo = min;
-            Vector3 hi = max;
+            Vector3 lo = m_Center - m_Extents;
+            Vector3 hi = m_Center + m_Extents;
             lo = new Vector3(Math.Min(lo.x, point.x), Math.Min(lo.y, point.y), Math.Min(lo.z, point.z));
             hi = new Vector3(Math.Max(hi.x, point.x), Math.Max(hi.y, point.y), Math.Max(hi.z, point.z));
             m_Extents = (hi - lo) * 0.5f;
@@ -737,8 +653,6 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
     }
 
     public struct Rect

@@ -78,11 +78,6 @@ namespace UnityEngine
         {
             properties[name] = value;
         }
-
-        public Color GetColor(string name)
-        {
-            return properties.TryGetValue(name, out object value) && value is Color color ? color : default;
-        }
     }
 
     public sealed class MeshFilter : Component
