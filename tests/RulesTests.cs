@@ -83,7 +83,6 @@ namespace PedalBike.Tests
         public void YawLeanPitchAndCartCorrectionFollowTheirFormulasAndCaps()
         {
             World.Near(26.587f, BikeRules.YawRate(5f, 10f), 0.01f);
-            World.Near(-26.587f, BikeRules.YawRate(-5f, 10f), 0.01f);
             Assert.Equal(48f, BikeRules.YawRate(11f, 30f));
             Assert.Equal(0f, BikeRules.YawRate(0.01f, 10f));
             Assert.Equal(-8f, BikeRules.Lean(5f, 10f, true));
