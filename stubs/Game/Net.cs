@@ -143,7 +143,6 @@ public sealed class ZSyncTransform : MonoBehaviour
         }
         if (m_syncPosition) zdo.Set("pos", transform.position);
         if (m_syncRotation) zdo.Set("rot", transform.rotation);
-        if (m_syncBodyVelocity && m_body) zdo.Set("vel", m_body.linearVelocity);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

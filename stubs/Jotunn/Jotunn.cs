@@ -72,16 +72,10 @@ namespace Jotunn.Entities
 
     public sealed class CustomLocalization
     {
-        private readonly Dictionary<string, Dictionary<string, string>> languages = new Dictionary<string, Dictionary<string, string>>();
-
         public void AddTranslation(string language, Dictionary<string, string> tokens)
         {
-            if (!languages.TryGetValue(language, out Dictionary<string, string> words)) languages[language] = words = new Dictionary<string, string>();
-            foreach (KeyValuePair<string, string> token in tokens)
-            {
-                words[token.Key] = token.Value;
-                if (language == Localization.instance.GetSelectedLanguage()) Localization.instance.AddWord(token.Key, token.Value);
-            }
+            if (language != Localization.instance.GetSelectedLanguage()) return;
+            foreach (KeyValuePair<string, string> token in tokens) Localization.instance.AddWord(token.Key, token.Value);
         }
     }
 }

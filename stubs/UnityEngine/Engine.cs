@@ -91,10 +91,7 @@ namespace UnityEngine
 
         private static void Broadcast(string name)
         {
-            foreach (Component component in Awake.ToArray())
-            {
-                if (component is MonoBehaviour behaviour && !behaviour.destroyed && behaviour.isActiveAndEnabled) Send(behaviour, name);
-            }
+            foreach (MonoBehaviour behaviour in Live<MonoBehaviour>()) if (behaviour.enabled) Send(behaviour, name);
         }
 
         internal static IEnumerable<T> Live<T>() where T : Component

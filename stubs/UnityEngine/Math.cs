@@ -149,7 +149,6 @@ namespace UnityEngine
         }
 
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
     }
 
     public struct Quaternion
