@@ -45,8 +45,9 @@ while ((command = System.Console.ReadLine()) != null)
     }
     else if (words[0] == "close") InventoryGui.Hide();
     else if (words[0] == "remove") System.Console.WriteLine("  hammer: " + (bike && player.RemovePiece(bike.GetComponent<Piece>()) ? "removed" : "cannot remove"));
-    else if (words[0] == "scroll" && words.Length == 2) ZInput.SetScroll(float.Parse(words[1], CultureInfo.InvariantCulture));
-    else if (words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
+    else if (words[0] == "scroll" && words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float amount)) ZInput.SetScroll(amount);
+    else if (words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)
+        && (words[0] == "-" || words[0].Split('+').All(key => System.Enum.TryParse<KeyCode>(key, true, out _))))
     {
         Host.Hold(words[0]);
         Host.Run(seconds);

@@ -98,11 +98,6 @@ namespace UnityEngine
             this.position = position;
         }
 
-        public void MoveRotation(Quaternion rotation)
-        {
-            this.rotation = rotation;
-        }
-
         public void AddForce(Vector3 force, ForceMode mode)
         {
             float dt = Time.fixedDeltaTime, weight = Mathf.Max(0.0001f, mass);
@@ -232,7 +227,6 @@ namespace UnityEngine
     public static class Physics
     {
         private static readonly HashSet<(Collider, Collider)> Ignored = new HashSet<(Collider, Collider)>();
-        private static readonly bool[,] IgnoredLayers = new bool[32, 32];
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
@@ -241,7 +235,6 @@ namespace UnityEngine
         internal static void Reset()
         {
             Ignored.Clear();
-            Array.Clear(IgnoredLayers);
         }
 
         internal static void Step(float dt)
@@ -255,12 +248,7 @@ namespace UnityEngine
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
         {
-            return IgnoredLayers[layer1 & 31, layer2 & 31];
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            IgnoredLayers[layer1 & 31, layer2 & 31] = IgnoredLayers[layer2 & 31, layer1 & 31] = ignore;
+            return false;
         }
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
