@@ -45,9 +45,7 @@ namespace PedalBike.Tests
             using World world = new World();
             float normal = World.Field<float>(GameCamera.instance, "m_distance");
             world.Mount();
-            ZInput.SetScroll(-1f);
-            Host.Frame();
-            ZInput.SetScroll(0f);
+            World.Scroll(-1f);
             Assert.NotEqual(normal, World.Field<float>(GameCamera.instance, "m_distance"));
             Host.Hold("LeftShift");
             Host.Frame();

@@ -16,13 +16,6 @@ namespace PedalBike.Tests
             return Vector3.Distance(GameCamera.instance.transform.position, Look(world));
         }
 
-        private static void Scroll(float wheel)
-        {
-            ZInput.SetScroll(wheel);
-            Host.Frame();
-            ZInput.SetScroll(0f);
-        }
-
         [Fact]
         public void TheSeatedCameraOrbitsBehindZoomsThreeToTwelveAndTheNormalZoomReturns()
         {
@@ -31,12 +24,12 @@ namespace PedalBike.Tests
             world.Mount();
             World.Near(Mathf.Sqrt(5.5f * 5.5f + 1f), Orbit(world), 0.01f);
             Assert.True(GameCamera.instance.transform.position.z < world.Bike.transform.position.z - 5f);
-            Scroll(1f);
+            World.Scroll(1f);
             World.Near(Mathf.Sqrt(3f * 3f + 1f), Orbit(world), 0.01f);
-            Scroll(-5f);
+            World.Scroll(-5f);
             World.Near(Mathf.Sqrt(12f * 12f + 1f), Orbit(world), 0.01f);
             Menu.m_visible = true;
-            Scroll(1f);
+            World.Scroll(1f);
             Menu.m_visible = false;
             World.Near(Mathf.Sqrt(12f * 12f + 1f), Orbit(world), 0.01f);
             world.Player.StopDoodadControl();

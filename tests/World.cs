@@ -45,6 +45,14 @@ namespace PedalBike.Tests
             Host.Hold("-");
         }
 
+        // The mouse wheel moves for one frame.
+        internal static void Scroll(float wheel)
+        {
+            ZInput.SetScroll(wheel);
+            Host.Frame();
+            ZInput.SetScroll(0f);
+        }
+
         internal void Look(Component part)
         {
             Player.m_hovering = part.gameObject;
