@@ -168,9 +168,9 @@ namespace PedalBike
         private bool PrepareForMount()
         {
             if(!Valid||!view.IsOwner()||!body||!front||!rear)return false;
-            // Unparks by flag only; the frozen constraints are cleared by the owner-gain branch of
-            // FixedUpdate or by SetParked.
-            parked=false;parkSince=-1f;
+            // Unparks through SetParked, which also lifts the frozen constraints; an owner who
+            // mounts its own parked bike never passes the owner-gain branch of FixedUpdate.
+            SetParked(false);parkSince=-1f;
             front.enabled=rear.enabled=true;ContactGuards(false);
             Vector3 n;float d;
             bool support=BikeStability.Probe(transform,out n,out d);
