@@ -138,7 +138,7 @@ public sealed class BikeController : MonoBehaviour
     internal bool Pedaling => Valid && view.GetZDO().GetInt("pb_effort", 0) != 0;
     internal bool Parked => Valid && view.GetZDO().GetBool("pb_parked", false);
     internal float SteeringAngle => Valid
-        ? Mathf.Clamp(view.GetZDO().GetFloat("pb_steer", 0f), -30f, 30f) : 0f;
+        ? Mathf.Clamp(view.GetZDO().GetFloat("pb_steer", 0f), -BikeRules.SteerLimit, BikeRules.SteerLimit) : 0f;
     internal float Hull
     {
         get
@@ -409,7 +409,7 @@ public sealed class BikeController : MonoBehaviour
         // The bike parks only when riderless, on support and under 0.1 m/s.
         SetParked(!hasRider && supported && Mathf.Abs(forwardSpeed) < 0.1f);
         // Lean only with a rider; without one the bank returns to upright.
-        visualBank = Mathf.MoveTowards(Mathf.Clamp(visualBank, -8f, 8f),
+        visualBank = Mathf.MoveTowards(Mathf.Clamp(visualBank, -BikeRules.LeanLimit, BikeRules.LeanLimit),
             hasRider ? BikeRules.Lean(forwardSpeed, steer, supported) : 0f, 30f * dt);
         float targetPitch = BikeRules.TerrainPitch(
             Vector3.Dot(normal, BikeStability.Forward(body.rotation)), normal.y, supported);
@@ -451,11 +451,11 @@ public sealed class BikeController : MonoBehaviour
         // rpm × 6 is degrees per second (360 / 60), so 65 rpm turns the crank 390 degrees per
         // second.
         phase = Mathf.Repeat(phase + rpm * 6f * dt, 360f);
-        // 0.46 is the wheel radius in metres: 4.6 m/s gives 10 rad/s ≈ 573 degrees per second.
-        wheelPhase = Mathf.Repeat(wheelPhase + forwardSpeed / 0.46f * Mathf.Rad2Deg * dt,
+        // The wheel radius is 0.46 m: 4.6 m/s gives 10 rad/s ≈ 573 degrees per second.
+        wheelPhase = Mathf.Repeat(wheelPhase + forwardSpeed / BikeRules.Radius * Mathf.Rad2Deg * dt,
             360f);
-            // The ZDO is written at most every 0.1 s.
-            if (Time.time >= publishAt)
+        // The ZDO is written at most every 0.1 s.
+        if (Time.time >= publishAt)
         {
             publishAt = Time.time + 0.1f;
             // Published state drives the remote visuals.
@@ -505,11 +505,11 @@ public sealed class BikeController : MonoBehaviour
             * Mathf.Min(0.3f, Time.time - receivedAt);
         float animatedWheelPhase = view.IsOwner()
             ? wheelPhase
-            : zWheelPhase + Speed / 0.46f * Mathf.Rad2Deg
+            : zWheelPhase + Speed / BikeRules.Radius * Mathf.Rad2Deg
             * Mathf.Min(0.3f, Time.time - receivedWheelAt);
         // Clamped to ±8 degrees of bank and ±25 degrees of pitch whatever was published.
-        float bank = Mathf.Clamp(view.IsOwner() ? visualBank : zdo.GetFloat("pb_bank_v1", 0f), -8f, 8f);
-        float pitch = Mathf.Clamp(view.IsOwner() ? visualPitch : zdo.GetFloat("pb_pitch_v2", 0f), -25f, 25f);
+        float bank = Mathf.Clamp(view.IsOwner() ? visualBank : zdo.GetFloat("pb_bank_v1", 0f), -BikeRules.LeanLimit, BikeRules.LeanLimit);
+        float pitch = Mathf.Clamp(view.IsOwner() ? visualPitch : zdo.GetFloat("pb_pitch_v2", 0f), -BikeRules.PitchLimit, BikeRules.PitchLimit);
         if (frame) frame.rotation = Quaternion.LookRotation(
             BikeStability.Forward(transform.rotation), Vector3.up) * Quaternion.Euler(pitch, 0f, bank);
         // Wheel positions are reset every frame to fixed offsets.
