@@ -10,10 +10,9 @@ namespace PedalBike
 
     internal static CartPlan Plan(Vector3 position, Quaternion rotation, Vector3 normal, float speed, float steering, float yawRate, float dt, Vector3 recoil)
     {
-      // A long frame moves the pull point at most 0.05 s of travel. The speed cap 11.666667 m/s is
-      // 42 km/h.
+      // A long frame moves the pull point at most 0.05 s of travel. The speed cap is 42 km/h.
       dt = Mathf.Clamp(dt, 0f, 0.05f);
-      speed = Mathf.Clamp(speed, -11.666667f, 11.666667f);
+      speed = Mathf.Clamp(speed, -BikeRules.SpeedLimitKmh / 3.6f, BikeRules.SpeedLimitKmh / 3.6f);
       var forward = BikeStability.Forward(rotation);
       // Only a moving bike turns. Below 0.02 m/s the yaw rate drops to zero at once.
       var yaw = Mathf.Abs(speed) > 0.02f ? BikeRules.SmoothYaw(yawRate, BikeRules.YawRate(speed, steering), dt) : 0f;
@@ -288,10 +287,10 @@ namespace PedalBike
       }
       EnsurePull();
       // Speed cap 42 km/h and spin cap 48°/s, the same limits as BikeRules.
-      var maxSpeed = 11.666667f;
+      var maxSpeed = BikeRules.SpeedLimitKmh / 3.6f;
       if (body.linearVelocity.sqrMagnitude > maxSpeed * maxSpeed)
         body.linearVelocity = Vector3.ClampMagnitude(body.linearVelocity, maxSpeed);
-      var cap = 48f * Mathf.Deg2Rad;
+      var cap = BikeRules.YawRateLimit * Mathf.Deg2Rad;
       var angular = body.angularVelocity;
       angular.y = Mathf.Clamp(angular.y, -cap, cap);
       body.angularVelocity = angular;

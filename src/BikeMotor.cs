@@ -42,7 +42,7 @@ namespace PedalBike
           var plane = hit.point.y - ((position.x - hit.point.x) * hit.normal.x + (position.z - hit.point.z) * hit.normal.z) / hit.normal.y;
           // Keeps the nearest walkable hit, and rejects a plane more than MaxStep above the bike
           // so a wall face ahead is not taken as ground.
-          if (Ignored(hit.collider, self, rider) || hit.normal.y < 0.5f || hit.distance >= nearest || plane > position.y + MaxStep + 0.05f) continue;
+          if (Ignored(hit.collider, self, rider) || hit.normal.y < MinGroundY || hit.distance >= nearest || plane > position.y + MaxStep + 0.05f) continue;
           selected = i;
           nearest = hit.distance;
         }

@@ -49,7 +49,7 @@ namespace PedalBike
     /// Bicycle model ω = v/L·tan(steer). 5 m/s at 10° steer gives 5/1.9·0.176 ≈ 0.46 rad/s ≈
     /// 26.6°/s.
     /// </summary>
-    internal static float YawRate(float speed,float steer){if(!Finite(speed)||!Finite(steer)||Math.Abs(speed)<.02f)return 0;return Clamp((float)(Clamp(speed,-42f/3.6f,42f/3.6f)/Wheelbase*Math.Tan(Clamp(steer,-SteerLimit,SteerLimit)*Math.PI/180.0)*180.0/Math.PI),-YawRateLimit,YawRateLimit);}
+    internal static float YawRate(float speed,float steer){if(!Finite(speed)||!Finite(steer)||Math.Abs(speed)<.02f)return 0;return Clamp((float)(Clamp(speed,-SpeedLimitKmh/3.6f,SpeedLimitKmh/3.6f)/Wheelbase*Math.Tan(Clamp(steer,-SteerLimit,SteerLimit)*Math.PI/180.0)*180.0/Math.PI),-YawRateLimit,YawRateLimit);}
     internal static float SmoothYaw(float current,float desired,float dt){if(!Finite(current)||!Finite(desired)||!Finite(dt)||dt<=0)return 0;float a=1-(float)Math.Exp(-8*Math.Min(.05f,dt));return Clamp(current+(desired-current)*a,-YawRateLimit,YawRateLimit);}
     internal static float YawDelta(float speed,float steer,float dt){return Finite(dt)&&dt>0?YawRate(speed,steer)*Math.Min(.05f,dt):0;}
     /// <summary>
