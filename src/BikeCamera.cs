@@ -77,9 +77,9 @@ namespace PedalBike
             Vector3 position = look + direction * camera;
             // With no water found, the surface stays far below and no clamp takes effect.
             float water = -10000f;
-            int water_hits = Physics.OverlapSphereNonAlloc(position, 0.02f, WaterHits,
+            int waterCount = Physics.OverlapSphereNonAlloc(position, 0.02f, WaterHits,
                 LayerMask.GetMask("WaterVolume"), QueryTriggerInteraction.Collide);
-            for (int i = 0; i < water_hits; i++)
+            for (int i = 0; i < waterCount; i++)
             {
                 WaterVolume volume = WaterHits[i].GetComponent<WaterVolume>();
                 if (volume && volume.GetLiquidType() == LiquidType.Water) water = Mathf.Max(water, volume.GetWaterSurface(position, 1f));

@@ -112,8 +112,8 @@ namespace PedalBike
         internal static GameObject Build(GameObject root, BikeController controller)
         {
             GameObject model = Child(root.transform, "PedalBikeModel", Vector3.zero);
-            // The wheel, steering and tyre contact positions must match the Probe offsets and the
-            // wheelbase of 1.9 m, which is 1 + 0.9.
+            // The wheel, steering and tyre contact positions must match the offsets that
+            // BikeController.Update resets the wheels to, and the wheelbase of 1.9 m, which is 1 + 0.9.
             Transform frontWheel = Child(model.transform, "FrontWheelVisual", new Vector3(0f, 0.48f, 1f)).transform;
             Transform rearWheel = Child(model.transform, "RearWheelVisual", new Vector3(0f, 0.48f, -0.9f)).transform;
             Transform steering = Child(model.transform, "SteeringAssembly", new Vector3(0f, 0.48f, 1f)).transform;
@@ -159,8 +159,8 @@ namespace PedalBike
             spring.targetPosition = 0.5f; col.suspensionSpring = spring;
             WheelFrictionCurve curve = col.forwardFriction; curve.extremumSlip = 0.4f;
             curve.extremumValue = 1f; curve.asymptoteSlip = 0.8f; curve.asymptoteValue = 0.65f;
-            // A stiffness of zero turns off wheel friction, since BikeDrive sets the velocity
-            // directly.
+            // A stiffness of zero turns off wheel friction, since BikeCartRig.Drive sets the
+            // velocity directly.
             curve.stiffness = 0f; col.forwardFriction = curve;
             curve = col.sidewaysFriction; curve.extremumSlip = 0.2f; curve.extremumValue = 1f;
             curve.asymptoteSlip = 0.5f; curve.asymptoteValue = 0.75f; curve.stiffness = 0f; col.sidewaysFriction = curve;
